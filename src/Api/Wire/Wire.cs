@@ -360,3 +360,21 @@ public sealed class KlarnaRefundCreate
     [JsonPropertyName("reference")]
     public required string Reference { get; init; }
 }
+
+/// <summary>
+/// The body Klarna posts to the hosted page's status update address.
+/// </summary>
+public sealed class KlarnaStatusCallbackBody
+{
+    /// <summary>
+    /// The id of this event, the same on every delivery of it.
+    /// </summary>
+    [JsonPropertyName("event_id")]
+    public string? EventId { get; init; }
+
+    /// <summary>
+    /// The hosted payment page session the event is about.
+    /// </summary>
+    [JsonPropertyName("session")]
+    public KlarnaHppSession? Session { get; init; }
+}
