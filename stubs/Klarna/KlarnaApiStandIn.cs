@@ -8,9 +8,9 @@ using System.Text.Json.Nodes;
 namespace Klarna.StandIn;
 
 /// <summary>
-/// Plays Klarna's APIs for the requests the plugin sends, with no network. Ids come from
-/// a counter for each kind (ps-1, hpp-1, order-1, refund-1, evt-1). A page is paid only through <see cref="PayAsync"/>,
-/// the customer's side of the page.
+/// Plays Klarna's APIs for the requests the plugin sends, with no network. Ids come from a
+/// counter for each kind (ps-1, hpp-1, order-1, refund-1, evt-1). A page is paid only through
+/// <see cref="PayAsync"/>, the customer's side of the page.
 /// </summary>
 public sealed class KlarnaApiStandIn : HttpMessageHandler
 {
