@@ -287,7 +287,8 @@ public sealed class KlarnaPaymentPlugin : PaymentGatewayBase, IPaymentCancelPlug
 
     /// <inheritdoc/>
     /// <remarks>
-    /// A hosted page that already reached an end is not disabled; its end is reported instead.
+    /// A hosted page that already reached an end is not disabled: a completed page was paid and is
+    /// refused, any other end is reported instead.
     /// </remarks>
     public async Task<PaymentCancelResult> CancelPaymentAsync(string gatewayOrderId, CancellationToken ct)
     {
@@ -300,7 +301,7 @@ public sealed class KlarnaPaymentPlugin : PaymentGatewayBase, IPaymentCancelPlug
             return new PaymentCancelResult(PaymentCancelOutcome.NotFound);
         }
 
-        // A status that CancelOutcomeOf treats as ended returns without a disable call; every
+        // A status that CancelOutcomeOf treats as ended ends the call without a disable call; every
         // other status goes on to be disabled.
         if (CancelOutcomeOf(page.Status) is { } outcome)
         {
@@ -330,10 +331,10 @@ public sealed class KlarnaPaymentPlugin : PaymentGatewayBase, IPaymentCancelPlug
         }
     }
 
-    /// <summary>Reports an ended page: a completed page was paid; a disabled, cancelled, failed, errored or timed-out page was not.</summary>
+    /// <summary>Reports an ended page: a completed page was paid, so it can't be cancelled; a disabled, cancelled, failed, errored or timed-out page was not.</summary>
     private static PaymentCancelOutcome? CancelOutcomeOf(string status) => status switch
     {
-        "COMPLETED" => PaymentCancelOutcome.Refunded,
+        "COMPLETED" => throw new InvalidOperationException("The payment was already paid, so it can't be cancelled."),
         "DISABLED" or "CANCELLED" or "FAILED" or "ERROR" or "TIMEOUT" => PaymentCancelOutcome.NotFound,
         _ => null,
     };

@@ -130,7 +130,8 @@ public class PaymentTests
 
         Assert.Equal(PaymentCancelOutcome.Cancelled, (await _plugin.CancelPaymentAsync(open, default)).Outcome);
         Assert.Equal(KlarnaStatusMapper.Declined("DISABLED"), await _plugin.GetStatusAsync(open, default));
-        Assert.Equal(PaymentCancelOutcome.Refunded, (await _plugin.CancelPaymentAsync(paid, default)).Outcome);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _plugin.CancelPaymentAsync(paid, default));
+        Assert.Equal(GatewayPaymentState.Paid, (await _plugin.GetStatusAsync(paid, default)).State);
         Assert.Equal(PaymentCancelOutcome.NotFound, (await _plugin.CancelPaymentAsync("hpp-404", default)).Outcome);
     }
 
