@@ -12,7 +12,6 @@ public enum PaymentCancelOutcome
 {
     Cancelled,
     NotFound,
-    Refunded,
 }
 
 /// <summary>Where a plugin endpoint is served: the public site or the host's administration.</summary>
