@@ -167,7 +167,7 @@ public sealed class KlarnaPaymentPlugin : PaymentGatewayBase, IPaymentCancelPlug
             // An unknown session cannot be checked against what was charged, so it stays pending
             // rather than being reported as a definite state.
             Logger.LogWarning("Klarna payment status not verifiable: no record of the session");
-            return KlarnaStatusMapper.Pending("UNVERIFIABLE");
+            return KlarnaStatusMapper.Pending(KlarnaStatusMapper.UnverifiableStatus);
         }
 
         // Only PluginHttpException and KlarnaApiException become an UNREACHABLE pending state; any
@@ -177,7 +177,7 @@ public sealed class KlarnaPaymentPlugin : PaymentGatewayBase, IPaymentCancelPlug
             KlarnaHppSession? session = await _api.GetHppSessionAsync(gatewayOrderId, ct);
             if (session is null)
             {
-                return KlarnaStatusMapper.Pending("NOT_FOUND");
+                return KlarnaStatusMapper.Pending(KlarnaStatusMapper.NotFoundStatus);
             }
 
             // A non-null result means the page alone decides the state; only a page with no open
@@ -197,13 +197,13 @@ public sealed class KlarnaPaymentPlugin : PaymentGatewayBase, IPaymentCancelPlug
             KlarnaOrder? order = await _api.GetOrderAsync(session.OrderId, ct);
             if (order is null)
             {
-                return KlarnaStatusMapper.Pending("NOT_FOUND");
+                return KlarnaStatusMapper.Pending(KlarnaStatusMapper.NotFoundStatus);
             }
 
             // MISMATCH is the raw status MapOrder gives when the order differs from the record or
             // the market currency; it is logged and returned as it is.
             GatewayPaymentStatus status = KlarnaStatusMapper.MapOrder(order, expected, _settings.Market.CurrencyNumeric);
-            if (status.RawStatus == "MISMATCH")
+            if (status.RawStatus == KlarnaStatusMapper.MismatchStatus)
             {
                 Logger.LogWarning("Klarna order does not match the payment it was created for; reported as declined");
             }
@@ -212,7 +212,7 @@ public sealed class KlarnaPaymentPlugin : PaymentGatewayBase, IPaymentCancelPlug
         catch (Exception ex) when (ex is PluginHttpException or KlarnaApiException)
         {
             Logger.LogWarning("Klarna payment status could not be read: {Reason}", ex.Message);
-            return KlarnaStatusMapper.Pending("UNREACHABLE");
+            return KlarnaStatusMapper.Pending(KlarnaStatusMapper.UnreachableStatus);
         }
     }
 
