@@ -69,7 +69,7 @@ internal sealed class KlarnaStatusCallbackHandler
         // so other routes never reach the order lookup.
         if (call.Area != PluginArea.Public
             || call.Method != PluginRouteMethod.Post
-            || !string.Equals(call.Route, "/status", StringComparison.Ordinal))
+            || !string.Equals(call.Route, KlarnaSessionFactory.StatusCallbackRoute, StringComparison.Ordinal))
         {
             return PluginReply.Problem(404, UnknownRouteCode);
         }
@@ -77,12 +77,12 @@ internal sealed class KlarnaStatusCallbackHandler
         // The order is looked up before the token is judged. A missing order and a wrong token
         // then fall into the same refusal below.
         KlarnaPaymentRecord? record = await _records.FindByOrderHashAsync(
-            Single(call, "order"),
+            Single(call, KlarnaSessionFactory.OrderQueryName),
             ct).ConfigureAwait(false);
 
         // A token given twice counts as absent, just as a repeated order does, because Single
         // returns null for it.
-        string? presented = Single(call, "token");
+        string? presented = Single(call, KlarnaSessionFactory.TokenQueryName);
         if (record?.CallbackTokenHash is null
             || !KlarnaCallbackToken.IsWellFormed(presented)
             || presented is null
