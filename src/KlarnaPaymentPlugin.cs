@@ -332,7 +332,7 @@ public sealed class KlarnaPaymentPlugin : PaymentGatewayBase, IPaymentCancelPlug
     }
 
     /// <summary>Reports an ended page: a completed page was paid, so it can't be cancelled; a disabled, cancelled, failed, errored or timed-out page was not.</summary>
-    private static PaymentCancelOutcome? CancelOutcomeOf(string status) => status switch
+    private static PaymentCancelOutcome? CancelOutcomeOf(string? status) => status switch
     {
         "COMPLETED" => throw new InvalidOperationException("The payment was already paid, so it can't be cancelled."),
         "DISABLED" or "CANCELLED" or "FAILED" or "ERROR" or "TIMEOUT" => PaymentCancelOutcome.NotFound,

@@ -135,7 +135,7 @@ internal static class KlarnaSessionFactory
     public static KlarnaHppSessionCreate HostedPage(
         string paymentSessionAddress,
         string returnUrl,
-        string statusCallbackAddress)
+        string? statusCallbackAddress)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(paymentSessionAddress);
         ArgumentException.ThrowIfNullOrWhiteSpace(returnUrl);
@@ -186,7 +186,7 @@ internal static class KlarnaSessionFactory
     /// The checkout language, two letters, with the country joined on: Klarna
     /// names a locale as 'fr-FR'.
     /// </summary>
-    private static string Locale(string language, string country)
+    private static string Locale(string? language, string country)
     {
         // "FR" becomes "fr" and gives "fr-FR". Null, "fra" or "f1" falls back to "en" and gives
         // "en-FR".
