@@ -224,7 +224,7 @@ internal sealed class KlarnaApiClient
             throw new KlarnaApiException(operation, null, null, null);
         }
 
-        return id!;
+        return id;
     }
 
     /// <summary>
