@@ -122,7 +122,7 @@ public sealed class KlarnaApiStandIn : HttpMessageHandler
             return Error(HttpStatusCode.BadRequest, "BAD_VALUE");
         }
 
-        PaymentSession session = new(NextId("ps"), country, currency, amount.Value, reference);
+        PaymentSession session = new(NextId("ps"), currency, amount.Value, reference);
         _paymentSessions.Add(session.Id, session);
         return Json(HttpStatusCode.OK, new { session_id = session.Id });
     }
@@ -226,7 +226,7 @@ public sealed class KlarnaApiStandIn : HttpMessageHandler
     private static HttpResponseMessage Error(HttpStatusCode status, string code) =>
         Json(status, new { error_code = code, correlation_id = Guid.NewGuid().ToString() });
 
-    private sealed record PaymentSession(string Id, string Country, string Currency, long Amount, string Reference);
+    private sealed record PaymentSession(string Id, string Currency, long Amount, string Reference);
 
     private sealed class Page(string id, PaymentSession payment, string? statusUpdate)
     {
